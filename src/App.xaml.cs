@@ -1,0 +1,7 @@
+using System.Windows;
+
+namespace ZalroDor;
+
+public partial class App : Application
+{
+}
