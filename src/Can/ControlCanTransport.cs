@@ -75,15 +75,15 @@ public sealed partial class ControlCanTransport : ICanTransport, ICanDiagnostics
         // The meter takes bit/s, so 500 kbit/s becomes 500000.
         _traffic.Reset(bitrate * 1000);
         _health = new CanHealth(
-            ErrorWarningLimit: null,
-            OperatingState: "等待状态",
-            Ec1L88: null,
-            Ec2L8C: null,
-            EmergencyCode: null,
-            Summary: "ZLG 控制器寄存器：等待读取",
-            RxFrameCountRaw: 0,
-            RxFrameLastDelta: "--",
-            Timestamp: DateTime.UtcNow);
+            StatusCode: null,
+            State: "等待状态",
+            Tec: null,
+            Rec: null,
+            CounterTime: null,
+            CounterSource: "ZLG 控制器寄存器：等待读取",
+            ErrorReports: 0,
+            LastError: "--",
+            Updated: DateTime.UtcNow);
         // IsOpen becomes true only after the channel has started, so SendFrame refuses frames
         // until then.
         IsOpen = true;

@@ -171,15 +171,15 @@ public sealed partial class PcanTransport : ICanTransport, ICanDiagnostics
                 }
                 var errorFrameStatus = _api.SetErrorFrames(_channel);
                 _health = new CanHealth(
-                    ErrorWarningLimit: 0,
-                    OperatingState: "Error Active / 正常",
-                    Ec1L88: null,
-                    Ec2L8C: null,
-                    EmergencyCode: null,
-                    Summary: errorFrameStatus == 0 ? "PCAN 错误帧：等待计数更新（未收到不等于0）" : $"设备/驱动不支持错误帧：0x{errorFrameStatus:X8}",
-                    RxFrameCountRaw: 0,
-                    RxFrameLastDelta: "--",
-                    Timestamp: DateTime.UtcNow);
+                    StatusCode: 0,
+                    State: "Error Active / 正常",
+                    Tec: null,
+                    Rec: null,
+                    CounterTime: null,
+                    CounterSource: errorFrameStatus == 0 ? "PCAN 错误帧：等待计数更新（未收到不等于0）" : $"设备/驱动不支持错误帧：0x{errorFrameStatus:X8}",
+                    ErrorReports: 0,
+                    LastError: "--",
+                    Updated: DateTime.UtcNow);
                 _traffic.Reset(bitrate * 1000);
                 IsOpen = true;
                 _cancel = new CancellationTokenSource();
