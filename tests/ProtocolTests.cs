@@ -35,7 +35,7 @@ public class ProtocolTests
         Assert.Equal(("PD5 · IN03", "本周期变化", "#C38A2D"), (cards[2].Pin, cards[2].Change, cards[2].Border));
         Assert.Equal("PD8 · IN09", cards[8].Pin);
         var stale = DaltedorProtocol.CreateCards(0b101, 0b101, true)[0];
-        Assert.Equal(("已超时", "等待上报", "#687382"), (stale.State, stale.Change, stale.Lamp));
+        Assert.Equal(("已超时", "等待上报", "#687382", "#DEE2E7"), (stale.State, stale.Change, stale.Lamp, stale.Border));
         Assert.Equal("未知", DaltedorProtocol.CreateCards(null, 0, false)[0].State);
 
         Assert.Equal(0x0180, DaltedorProtocol.NormalizeMask(0x8101, true));

@@ -46,6 +46,6 @@ public static class DaltedorProtocol
         var known = state is not null && !stale;
         var level = (state.GetValueOrDefault() & (1 << i)) != 0;
         var activeChange = known && (changed & (1 << i)) != 0;
-        return new DaltedorInputCard(Names[i], $"PD{PinIndex(i)} · IN{i + 1:00}", known ? level ? "高电平" : "低电平" : stale ? "已超时" : "未知", activeChange ? "本周期变化" : known ? "本周期稳定" : "等待上报", known ? level ? "#BA3434" : "#14734B" : "#687382", known ? level ? "#FFF6F6" : "#FFFFFF" : "#F8F9FB", activeChange ? "#C38A2D" : level ? "#E9C5C5" : "#DEE2E7");
+        return new DaltedorInputCard(Names[i], $"PD{PinIndex(i)} · IN{i + 1:00}", known ? level ? "高电平" : "低电平" : stale ? "已超时" : "未知", activeChange ? "本周期变化" : known ? "本周期稳定" : "等待上报", known ? level ? "#BA3434" : "#14734B" : "#687382", known ? level ? "#FFF6F6" : "#FFFFFF" : "#F8F9FB", activeChange ? "#C38A2D" : known && level ? "#E9C5C5" : "#DEE2E7");
     }).ToArray();
 }
