@@ -506,12 +506,14 @@ public partial class MainWindow : Window
 
     /// <summary>
     /// Tries the invariant culture first and then the current culture, so "2.5" works everywhere
-    /// and "2,5" works where comma is the decimal separator.
+    /// and "2,5" works where comma is the decimal separator. Group separators are not accepted, so
+    /// the invariant culture cannot read "2,5" as 25.
     /// </summary>
     private static ushort ReadVolts(TextBox box)
     {
-        if (!decimal.TryParse(box.Text, NumberStyles.Number, CultureInfo.InvariantCulture, out var volts)
-            && !decimal.TryParse(box.Text, NumberStyles.Number, CultureInfo.CurrentCulture, out volts))
+        const NumberStyles style = NumberStyles.Number & ~NumberStyles.AllowThousands;
+        if (!decimal.TryParse(box.Text, style, CultureInfo.InvariantCulture, out var volts)
+            && !decimal.TryParse(box.Text, style, CultureInfo.CurrentCulture, out volts))
             throw new InvalidOperationException("DAC 电压必须是 0 - 5 V 的数值。");
         if (volts < 0 || volts > 5) throw new InvalidOperationException("DAC 电压范围为 0 - 5 V。");
 

@@ -46,9 +46,10 @@ public sealed class NumericPreviewConverter : IValueConverter
         }
         if(mode=="volts")
         {
-            // Only 0–5 V is accepted, parsed in the binding culture. The value becomes millivolts
-            // rounded away from zero, e.g. 2.5005 becomes 2501, shown as 0x09C5 with four digits.
-            if(!decimal.TryParse(input,NumberStyles.Number,culture,out var volts)||volts<0m||volts>5m) return "原值 HEX -- / DEC -- mV";
+            // Only 0–5 V is accepted, parsed in the binding culture without group separators, as
+            // the DAC send reads it. The value becomes millivolts rounded away from zero, e.g.
+            // 2.5005 becomes 2501, shown as 0x09C5 with four digits.
+            if(!decimal.TryParse(input,NumberStyles.Number&~NumberStyles.AllowThousands,culture,out var volts)||volts<0m||volts>5m) return "原值 HEX -- / DEC -- mV";
             return "原值 "+NumericDisplay.Raw((ulong)Math.Round(volts*1000m,MidpointRounding.AwayFromZero),4)+" mV";
         }
         // long.MinValue is rejected because its negation has no positive long value.
