@@ -155,6 +155,9 @@ public sealed partial class PcanTransport : ICanTransport, ICanDiagnostics
         lock (_sync)
         {
             if (IsOpen) return;
+            // A Dispose still waiting for the old receive task clears these fields and
+            // uninitializes _channel afterwards, so Open must not start a new channel before then.
+            if (_receiveTask is not null) throw new InvalidOperationException("PCAN 正在断开，请稍后再连接。");
             _channel = UsbChannelHandle(channelIndex);
             try
             {
