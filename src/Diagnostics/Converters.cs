@@ -46,9 +46,9 @@ public sealed class NumericPreviewConverter : IValueConverter
         }
         if(mode=="volts")
         {
-            // Only 0–5 V is accepted, parsed in the binding culture without group separators, as
-            // the DAC send reads it. The value becomes millivolts rounded away from zero, e.g.
-            // 2.5005 becomes 2501, shown as 0x09C5 with four digits.
+            // Only 0–5 V is accepted, parsed in the binding culture; as in the DAC send, group
+            // separators are not accepted. The value becomes millivolts rounded away from zero,
+            // e.g. 2.5005 becomes 2501, shown as 0x09C5 with four digits.
             if(!decimal.TryParse(input,NumberStyles.Number&~NumberStyles.AllowThousands,culture,out var volts)||volts<0m||volts>5m) return "原值 HEX -- / DEC -- mV";
             return "原值 "+NumericDisplay.Raw((ulong)Math.Round(volts*1000m,MidpointRounding.AwayFromZero),4)+" mV";
         }
