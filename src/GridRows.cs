@@ -2,14 +2,6 @@
  * Row records bound to the frame log and signal grids; their extra properties only reformat stored
  * text and the signal definition for display.
  */
-using System;
-using System.Buffers.Binary;
-using System.Collections.Concurrent;
-using System.ComponentModel;
-using System.Diagnostics.CodeAnalysis;
-using System.Windows;
-using System.Windows.Controls;
-using Microsoft.Win32;
 using ZalroDor.Diagnostics;
 
 namespace ZalroDor;

@@ -2,7 +2,7 @@
  * Turns one board CAN frame into a Chinese description by switching on its identifier. DAC request
  * and reply frames are handed to DacProtocol. Every other known identifier must pass exact length
  * and reserved-bit checks before its fields are formatted. Multi-byte fields are read
- * little-endian, and raw numbers are printed through bt. An unknown identifier yields an empty
+ * little-endian, and raw numbers are printed through Raw. An unknown identifier yields an empty
  * string, while a known identifier whose payload fails its checks yields the shared mismatch
  * message.
  */
@@ -36,16 +36,16 @@ public static class BoardTranslation
             case 0x6A4: DacProtocol.TryReply(d, out _, out var reply); return reply;
             case 0x6A0:
                 if (d.Length == 8 && d[0] == 0xA1 && d[1] is 1 or 2)
-                    return $"板卡心跳 / 板号 {bt(d[0],2)} / 协议版本 {bt(d[1],2)} / 心跳序号 {bt(W(2),4)} / 上电运行时间 {bt(L(4),8)} ms";
+                    return $"板卡心跳 / 板号 {Raw(d[0],2)} / 协议版本 {Raw(d[1],2)} / 心跳序号 {Raw(W(2),4)} / 上电运行时间 {Raw(L(4),8)} ms";
                 break;
             case 0x6A1:
                 // The value is millivolts, so 3300 reads as 3.300 V.
                 if (d.Length == 2)
-                    return $"ADC 输入电压 {W(0)/1000d:F3} V / 分压前电压 {bt(W(0),4)} mV";
+                    return $"ADC 输入电压 {W(0)/1000d:F3} V / 分压前电压 {Raw(W(0),4)} mV";
                 break;
             case 0x6A2:
                 if (d.Length == 4)
-                    return $"轮速反馈 / 左前 PA0 {W(0)/1000d:F3} m/s [{bt(W(0),4)} mm/s] / 右前 PA6 {W(2)/1000d:F3} m/s [{bt(W(2),4)} mm/s]";
+                    return $"轮速反馈 / 左前 PA0 {W(0)/1000d:F3} m/s [{Raw(W(0),4)} mm/s] / 右前 PA6 {W(2)/1000d:F3} m/s [{Raw(W(2),4)} mm/s]";
                 break;
             case 0x6A5:
                 if (d.Length is >= 1 and <= 8)
@@ -62,7 +62,7 @@ public static class BoardTranslation
                         4 => "AS_FINISHED 完成 / 蓝灯常亮",
                         _ => "无效状态，板卡忽略"
                     };
-                    return "ASSI 灯光请求：" + name + " / 状态 " + bt(d[0],2) + (d.Length > 1 ? " / 后续字节按固件忽略" : "");
+                    return "ASSI 灯光请求：" + name + " / 状态 " + Raw(d[0],2) + (d.Length > 1 ? " / 后续字节按固件忽略" : "");
                 }
                 break;
             case 0x6A6:
@@ -76,18 +76,18 @@ public static class BoardTranslation
                     // Reads DaltedorProtocol.Names at indices 0–14, one per input.
                     var names = string.Join(" / ", Enumerable.Range(0, 15).Select(i =>
                         $"IN{i + 1:00} {DaltedorProtocol.Names[i]}：{((mask & (1 << i)) == 0 ? "正常（低）" : "故障（高）")}{( (changed & (1 << i)) != 0 ? "，本周期变化" : "")}"));
-                    return $"DALTEDOR 输入反馈（{(legacy ? "v1 PD→IN" : "v2 IN")}） / 状态掩码 {bt(W(0),4)} / 变化掩码 {bt(W(2),4)} / 时间 {bt(L(4),8)} ms / {names}";
+                    return $"DALTEDOR 输入反馈（{(legacy ? "v1 PD→IN" : "v2 IN")}） / 状态掩码 {Raw(W(0),4)} / 变化掩码 {Raw(W(2),4)} / 时间 {Raw(L(4),8)} ms / {names}";
                 }
                 break;
             case 0x6A7:
                 // Bits 5–7 (0xE0) are reserved. A request with them set is still described, but it
                 // is flagged as one the board rejects.
-                if (d.Length == 1) return "低边输出请求 / 掩码 " + bt(d[0],2) + " / " + LowSide(d[0]) + ((d[0] & 0xE0) != 0 ? " / 保留位非零，板卡拒绝" : "");
+                if (d.Length == 1) return "低边输出请求 / 掩码 " + Raw(d[0],2) + " / " + LowSide(d[0]) + ((d[0] & 0xE0) != 0 ? " / 保留位非零，板卡拒绝" : "");
                 break;
             case 0x6A8:
                 // Unlike 0x6A7, reserved bits set in either byte make the whole frame count as
                 // malformed.
-                if (d.Length == 8 && (d[0] & 0xE0) == 0 && (d[1] & 0xE0) == 0) return $"低边 GPIO 锁存反馈 / {LowSide(d[0])} / GPIO {bt(d[0],2)} / 最近指令 {bt(d[1],2)}（{LowSide(d[1])}） / 序号 {bt(W(2),4)} / 时间 {bt(L(4),8)} ms";
+                if (d.Length == 8 && (d[0] & 0xE0) == 0 && (d[1] & 0xE0) == 0) return $"低边 GPIO 锁存反馈 / {LowSide(d[0])} / GPIO {Raw(d[0],2)} / 最近指令 {Raw(d[1],2)}（{LowSide(d[1])}） / 序号 {Raw(W(2),4)} / 时间 {Raw(L(4),8)} ms";
                 break;
             default:
                 return "";
@@ -95,5 +95,5 @@ public static class BoardTranslation
         return "板卡报文格式或字段不符，未更新状态";
     }
 
-    internal static string bt(ulong v, int n = 2) => NumericDisplay.Raw(v, n);
+    internal static string Raw(ulong value, int digits = 2) => NumericDisplay.Raw(value, digits);
 }
