@@ -22,8 +22,8 @@ public static class NumericDisplay
     /// Expects hex bytes separated by spaces; byte.Parse throws on a bad token, which callers
     /// catch.
     /// </summary>
-    public static string DecimalBytes(string hex)=>string.IsNullOrWhiteSpace(hex)?"":string.Join(" ",hex.Split(' ',StringSplitOptions.RemoveEmptyEntries).Select(b=>byte.Parse(b,System.Globalization.NumberStyles.HexNumber).ToString(CultureInfo.InvariantCulture)));
-    public static string DecimalId(string hex)=>uint.TryParse(hex.Replace("0x","",StringComparison.OrdinalIgnoreCase),System.Globalization.NumberStyles.HexNumber,CultureInfo.InvariantCulture,out var id)?id.ToString(CultureInfo.InvariantCulture):"--";
+    public static string DecimalBytes(string hex)=>string.IsNullOrWhiteSpace(hex)?"":string.Join(" ",hex.Split(' ',StringSplitOptions.RemoveEmptyEntries).Select(b=>byte.Parse(b,NumberStyles.HexNumber).ToString(CultureInfo.InvariantCulture)));
+    public static string DecimalId(string hex)=>uint.TryParse(hex.Replace("0x","",StringComparison.OrdinalIgnoreCase),NumberStyles.HexNumber,CultureInfo.InvariantCulture,out var id)?id.ToString(CultureInfo.InvariantCulture):"--";
 }
 
 public sealed class NumericPreviewConverter : IValueConverter
@@ -41,7 +41,7 @@ public sealed class NumericPreviewConverter : IValueConverter
         }
         if(mode=="hex")
         {
-            if(!uint.TryParse(input.Replace("0x","",StringComparison.OrdinalIgnoreCase),System.Globalization.NumberStyles.HexNumber,CultureInfo.InvariantCulture,out var hex)) return "DEC --";
+            if(!uint.TryParse(input.Replace("0x","",StringComparison.OrdinalIgnoreCase),NumberStyles.HexNumber,CultureInfo.InvariantCulture,out var hex)) return "DEC --";
             return $"DEC {hex}";
         }
         if(mode=="volts")

@@ -8,6 +8,8 @@
  */
 using System.Globalization;
 using System.IO;
+using System.Numerics;
+using System.Text.RegularExpressions;
 
 namespace ZalroDor.Diagnostics;
 public sealed class DbcDatabase
@@ -23,23 +25,23 @@ public sealed class DbcDatabase
     /// </summary>
     readonly Dictionary<(uint, bool), DbcMessage> _lookup = [];
     public DbcMessage? Find(uint id, bool extended) => _lookup.GetValueOrDefault((id, extended));
-    static readonly System.Text.RegularExpressions.Regex MessagePattern = Pattern("^BO_\\s+(\\d+)\\s+(\\S+)\\s*:\\s*(\\d+)\\s+\\S+\\s*$");
+    static readonly Regex MessagePattern = Pattern("^BO_\\s+(\\d+)\\s+(\\S+)\\s*:\\s*(\\d+)\\s+\\S+\\s*$");
     /// <summary>
     /// Groups are: 1 name (lazy, so it stops before the multiplexer mark), 2 "M" or "m&lt;n&gt;", 3
     /// start bit, 4 length, 5 byte order, 6 sign, 7–8 factor and offset, 9–10 minimum and maximum,
     /// 11 unit with backslash escapes. Receivers after the unit are ignored.
     /// </summary>
-    static readonly System.Text.RegularExpressions.Regex SignalPattern = Pattern("^SG_\\s+(\\S+?)(?:\\s+(M|m\\d+))?\\s*:\\s*(\\d+)\\|(\\d+)@([01])([+-])\\s*\\(\\s*(" + Number + ")\\s*,\\s*(" + Number + ")\\s*\\)\\s*\\[\\s*(" + Number + ")\\s*\\|\\s*(" + Number + ")\\s*\\]\\s*\"((?:\\\\.|[^\"])*)\"(?:\\s+.*)?$");
-    static readonly System.Text.RegularExpressions.Regex ValuePattern = Pattern("^VAL_\\s+(\\d+)\\s+(\\S+)\\s+(.+);\\s*$");
+    static readonly Regex SignalPattern = Pattern("^SG_\\s+(\\S+?)(?:\\s+(M|m\\d+))?\\s*:\\s*(\\d+)\\|(\\d+)@([01])([+-])\\s*\\(\\s*(" + Number + ")\\s*,\\s*(" + Number + ")\\s*\\)\\s*\\[\\s*(" + Number + ")\\s*\\|\\s*(" + Number + ")\\s*\\]\\s*\"((?:\\\\.|[^\"])*)\"(?:\\s+.*)?$");
+    static readonly Regex ValuePattern = Pattern("^VAL_\\s+(\\d+)\\s+(\\S+)\\s+(.+);\\s*$");
     /// <summary>
     /// Matches one integer and quoted-text pair and is applied repeatedly to a VAL_ body.
     /// </summary>
-    static readonly System.Text.RegularExpressions.Regex ChoicePattern = Pattern("([-+]?\\d+)\\s+\"((?:\\\\.|[^\"])*)\"");
-    static readonly System.Text.RegularExpressions.Regex FloatPattern = Pattern("^SIG_VALTYPE_\\s+(\\d+)\\s+(\\S+)\\s*:\\s*([012])\\s*;\\s*$");
+    static readonly Regex ChoicePattern = Pattern("([-+]?\\d+)\\s+\"((?:\\\\.|[^\"])*)\"");
+    static readonly Regex FloatPattern = Pattern("^SIG_VALTYPE_\\s+(\\d+)\\s+(\\S+)\\s*:\\s*([012])\\s*;\\s*$");
     /// <summary>
     /// A one-second match timeout limits the time spent on any single line.
     /// </summary>
-    static System.Text.RegularExpressions.Regex Pattern(string pattern) => new(pattern, System.Text.RegularExpressions.RegexOptions.CultureInvariant, TimeSpan.FromSeconds(1));
+    static Regex Pattern(string pattern) => new(pattern, RegexOptions.CultureInvariant, TimeSpan.FromSeconds(1));
     public static DbcDatabase Parse(string input)
     {
         if (input.Length > 8 * 1024 * 1024) throw new FormatException("DBC 文件超过8 MiB限制。");
@@ -83,8 +85,8 @@ public sealed class DbcDatabase
                 if (!m.Success) throw Err("信号 SG_ 格式无效或复用格式不支持。");
                 string selector = m.Groups[2].Value;
                 if (!int.TryParse(m.Groups[3].Value, out int start) || !int.TryParse(m.Groups[4].Value, out int length) || length is < 1 or > 64 || start is < 0 or > 63) throw Err("起始位或位宽无效。");
-                var signal = new DbcSignal { Name = m.Groups[1].Value, Start = start, Length = length, LittleEndian = m.Groups[5].Value == "1", Signed = m.Groups[6].Value == "-", Factor = ParseAccessibleNumber(m.Groups[7].Value), Offset = ParseAccessibleNumber(m.Groups[8].Value), Minimum = ParseAccessibleNumber(m.Groups[9].Value), Maximum = ParseAccessibleNumber(m.Groups[10].Value), Unit = Unescape(m.Groups[11].Value),
-                  IsMultiplexer = selector == "M", MultiplexValue = selector.StartsWith('m') ? ulong.Parse(selector[1..], System.Globalization.CultureInfo.InvariantCulture) : null };
+                var signal = new DbcSignal { Name = m.Groups[1].Value, Start = start, Length = length, LittleEndian = m.Groups[5].Value == "1", Signed = m.Groups[6].Value == "-", Factor = ParseNumber(m.Groups[7].Value), Offset = ParseNumber(m.Groups[8].Value), Minimum = ParseNumber(m.Groups[9].Value), Maximum = ParseNumber(m.Groups[10].Value), Unit = Unescape(m.Groups[11].Value),
+                  IsMultiplexer = selector == "M", MultiplexValue = selector.StartsWith('m') ? ulong.Parse(selector[1..], CultureInfo.InvariantCulture) : null };
                 if (!double.IsFinite(signal.Factor) || !double.IsFinite(signal.Offset) || !double.IsFinite(signal.Minimum) || !double.IsFinite(signal.Maximum) || signal.Minimum > signal.Maximum) throw Err("比例、偏移或范围无效。");
                 if (current.Signals.Any(x => x.Name == signal.Name)) throw Err("报文内信号重名。");
                 // Extract runs on a zero-filled buffer of DLC bytes as a bounds check; any
@@ -110,7 +112,7 @@ public sealed class DbcDatabase
             }
             else if (Keyword("SG_MUL_VAL_", t) || Keyword("SGTYPE_", t) || Keyword("SGTYPE_VAL_", t) || Keyword("SIG_TYPE_REF_", t))
                 throw Err("暂不支持扩展/嵌套复用或信号类型引用；请导出普通SG_定义后导入。");
-            else if (System.Text.RegularExpressions.Regex.IsMatch(t, "^BA_\\s+\"VFrameFormat\"\\s+BO_\\s+\\d+\\s+(14|15)\\s*;", System.Text.RegularExpressions.RegexOptions.CultureInvariant, TimeSpan.FromSeconds(1)) || System.Text.RegularExpressions.Regex.IsMatch(t, "^BA_\\s+\"BusType\"\\s+\"CAN[ _]?FD\"", System.Text.RegularExpressions.RegexOptions.IgnoreCase | System.Text.RegularExpressions.RegexOptions.CultureInvariant, TimeSpan.FromSeconds(1)))
+            else if (Regex.IsMatch(t, "^BA_\\s+\"VFrameFormat\"\\s+BO_\\s+\\d+\\s+(14|15)\\s*;", RegexOptions.CultureInvariant, TimeSpan.FromSeconds(1)) || Regex.IsMatch(t, "^BA_\\s+\"BusType\"\\s+\"CAN[ _]?FD\"", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant, TimeSpan.FromSeconds(1)))
                 throw Err("CAN FD数据库不在当前经典CAN支持范围。");
         }
         if (db.Messages.Count == 0) throw new FormatException("DBC 中没有有效BO_报文。");
@@ -139,11 +141,11 @@ public sealed class DbcDatabase
             var matches = ChoicePattern.Matches(body);
             // Removing every pair must leave nothing, so stray text in the body fails.
             if (matches.Count == 0 || ChoicePattern.Replace(body, "").Trim().Length != 0) throw new FormatException($"DBC第{number}行枚举格式无效。");
-            foreach (System.Text.RegularExpressions.Match choice in matches)
+            foreach (Match choice in matches)
             {
                 // Normalising through BigInteger makes "+01" and "1" the same key, so they count
                 // as duplicates.
-                var key = System.Numerics.BigInteger.Parse(choice.Groups[1].Value, CultureInfo.InvariantCulture).ToString(CultureInfo.InvariantCulture);
+                var key = BigInteger.Parse(choice.Groups[1].Value, CultureInfo.InvariantCulture).ToString(CultureInfo.InvariantCulture);
                 if (!signal.Choices.TryAdd(key, Unescape(choice.Groups[2].Value))) throw new FormatException($"DBC第{number}行枚举值重复。");
             }
         }
@@ -165,7 +167,7 @@ public sealed class DbcDatabase
     /// Quotes are unescaped first, then backslashes.
     /// </summary>
     static string Unescape(string text) => text.Replace("\\\"", "\"").Replace("\\\\", "\\");
-    internal static double ParseAccessibleNumber(string value) => double.Parse(value, System.Globalization.CultureInfo.InvariantCulture);
+    internal static double ParseNumber(string value) => double.Parse(value, CultureInfo.InvariantCulture);
     /// <summary>
     /// Whitespace is required after the keyword, so "SG_MUL_VAL_" does not count as "SG_".
     /// </summary>
