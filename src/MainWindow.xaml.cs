@@ -32,7 +32,7 @@ public partial class MainWindow : Window
     /// Decode reads this ID as two little-endian 16-bit wheel speeds in mm/s, shown as front-left
     /// and front-right.
     /// </summary>
-    private const uint PwmId = 0x6A2;
+    private const uint WheelSpeedId = 0x6A2;
     private const uint DacCommandId = 0x6A3;
     /// <summary>
     /// Board replies to DAC commands; Decode shows them and ObserveDac files them per channel for
@@ -395,7 +395,7 @@ public partial class MainWindow : Window
     /// </summary>
     private void SendLowSide(byte mask)
     {
-        var sent = Send(0x6A7, [mask], $"低边指令：{DescribeLowSide(mask)}");
+        var sent = Send(DaltedorProtocol.LowSideId, [mask], $"低边指令：{DescribeLowSide(mask)}");
         if (!sent) LowSideCommandText.Text = "发送失败 · 实际输出未知";
     }
 
@@ -488,7 +488,7 @@ public partial class MainWindow : Window
             var semantic = DescribeCommand(id, data, extended);
             AddLog("TX", extended ? $"0x{id:X8}" : $"0x{id:X3}", data, string.IsNullOrEmpty(semantic) ? description : $"{description} / {semantic}", extended: extended);
             ObserveDac(id, data, extended, "TX");
-            if (!extended && id == 0x6A7 && data.Length == 1 && data[0] <= 0b11111)
+            if (!extended && id == DaltedorProtocol.LowSideId && data.Length == 1 && data[0] <= 0b11111)
                 RecordLowSideCommand(data[0]);
             return true;
         }
@@ -639,9 +639,9 @@ public partial class MainWindow : Window
                 ObserveValue("adc", adc, 3);
                 return description;
             // Each 16-bit value is mm/s: 1500 shows as 1.500 m/s.
-            case PwmId when data.Length == 4:
+            case WheelSpeedId when data.Length == 4:
                 var wheels = $"左前 {U16(data, 0) / 1000d:F3} m/s [{NumericDisplay.Raw(U16(data, 0), 4)} mm/s]\n右前 {U16(data, 2) / 1000d:F3} m/s [{NumericDisplay.Raw(U16(data, 2), 4)} mm/s]";
-                PwmValue.Text = wheels;
+                WheelSpeedValue.Text = wheels;
                 ObserveValue("wheels", wheels, 3);
                 return description;
             // The reply text is returned as the log description even when TryReply fails, but the
@@ -885,12 +885,12 @@ public partial class MainWindow : Window
     /// </summary>
     private bool ReadBrakeConfig()
     {
-        var txId = string.IsNullOrWhiteSpace(BrakeRxIdBox.Text) ? (uint?)null : Hex(BrakeRxIdBox, 0x1FFFFFFF);
+        var rxId = string.IsNullOrWhiteSpace(BrakeRxIdBox.Text) ? (uint?)null : Hex(BrakeRxIdBox, 0x1FFFFFFF);
         var node = (byte)Hex(BrakeNodeBox, 0xFD);
         // Any change in ID, node or byte order clears brake telemetry, so feedback decoded under
         // the old settings is not shown under the new ones.
-        var changed = txId != _brakeRxId || node != _brakeNode || (BrakeEndianBox.SelectedIndex == 0) != _brakeLittleEndian;
-        _brakeRxId = txId; _brakeNode = node; _brakeLittleEndian = BrakeEndianBox.SelectedIndex == 0;
+        var changed = rxId != _brakeRxId || node != _brakeNode || (BrakeEndianBox.SelectedIndex == 0) != _brakeLittleEndian;
+        _brakeRxId = rxId; _brakeNode = node; _brakeLittleEndian = BrakeEndianBox.SelectedIndex == 0;
         // 旧ID的反馈不能在新ID或新字节序下继续展示。
         if (changed) ResetBrakeTelemetry();
         return true;
@@ -1248,7 +1248,7 @@ public partial class MainWindow : Window
         DaltedorSummaryText.Text = "等待 DALTEDOR 状态上报";
         DaltedorFreshnessText.Text = "等待输入状态";
         BoardStatusText.Text = "板卡：等待心跳";
-        HeartbeatValue.Text = AdcValue.Text = PwmValue.Text = DacAckValue.Text = "--";
+        HeartbeatValue.Text = AdcValue.Text = WheelSpeedValue.Text = DacAckValue.Text = "--";
         GpioValue.Text = "GPIO 原始值：--";
         ResetOverview();
     }
@@ -1569,7 +1569,7 @@ public partial class MainWindow : Window
     private bool IsObservedCommand(CanFrame frame)
     {
         if (!frame.IsExtended)
-            return frame.Id is 0x101 or 0x469 or 0x6A3 or 0x6A5 or 0x6A7
+            return frame.Id is 0x101 or 0x469 or DacCommandId or AssiCommandId or DaltedorProtocol.LowSideId
                 || (uint.TryParse(SteeringTxBox.Text.Replace("0x", "", StringComparison.OrdinalIgnoreCase), NumberStyles.HexNumber, CultureInfo.InvariantCulture, out var steeringId)
                     && frame.Id == steeringId);
         // The brake TX ID counts as a command only when it differs from the configured feedback
