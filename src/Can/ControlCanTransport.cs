@@ -39,7 +39,7 @@ public sealed partial class ControlCanTransport : ICanTransport, ICanDiagnostics
         // The bitrate is in kbit/s and selects the controller's two timing bytes. Only 125, 250,
         // 500 and 1000 are accepted. This check runs before the IsOpen test, so a bad bitrate
         // throws even on an open instance.
-        var (timer0, timer1) = bitrate switch
+        var (timing0, timing1) = bitrate switch
         {
             125 => ((byte)0x03, (byte)0x1C),
             250 => ((byte)0x01, (byte)0x1C),
@@ -57,7 +57,7 @@ public sealed partial class ControlCanTransport : ICanTransport, ICanDiagnostics
         var config = new VciInitConfig
         {
             AccCode = 0, AccMask = 0xFFFFFFFF, Filter = 1,
-            Timing0 = timer0, Timing1 = timer1, Mode = 0
+            Timing0 = timing0, Timing1 = timing1, Mode = 0
         };
         if (VCI_InitCAN(DeviceTypeUsbCan2, deviceIndex, channelIndex, ref config) != StatusOk)
         {
