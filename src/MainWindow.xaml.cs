@@ -872,7 +872,7 @@ public partial class MainWindow : Window
         if (dialog.ShowDialog() != true) return;
         try
         {
-            var lines = new List<string?> { "时间,方向,ID HEX,ID DEC,帧型,DLC HEX/DEC,数据 HEX,数据 DEC,解析" };
+            var lines = new List<string> { "时间,方向,ID HEX,ID DEC,帧型,DLC HEX/DEC,数据 HEX,数据 DEC,解析" };
             lines.AddRange(_logView.Cast<LogRow>().Select(r => string.Join(",", new[] { r.Time, r.Direction, r.Id, r.IdDecimal, r.FrameType, r.DlcDisplay, r.Data, r.DataDecimal, r.Description }.Select(CsvQuote))));
             File.WriteAllLines(dialog.FileName, lines, new UTF8Encoding(true));
         }
